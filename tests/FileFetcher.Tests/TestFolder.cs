@@ -1,5 +1,13 @@
 using System;
+using System.Collections.Generic;
+using System.ComponentModel.Composition.Hosting;
 using System.IO;
+using System.Reflection;
+using System.Threading;
+using NationalInstruments.Skyline.FileFetcher.FileFetcherMessages;
+using NationalInstruments.Skyline.MessageBus;
+using NationalInstruments.Skyline.ServiceHost;
+using NationalInstruments.Skyline.SkylineUtilities;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -7,19 +15,25 @@ using Xunit;
 namespace NationalInstruments.Skyline.FileFetcher.Tests
 {
     /// <summary>
-    /// A fresh folder a test, which also holds the cache (XDG_DATA_HOME under Mono).
+    /// A fresh folder a test, which holds the configuration and the cache (XDG_DATA_HOME under
+    /// Mono), and the services that the host example starts from it.
     /// </summary>
     public sealed class TestFolder : IDisposable
     {
+        private readonly List<ManagedServiceBase> _services = new List<ManagedServiceBase>();
+
         public TestFolder()
         {
             Root = Path.Combine(Path.GetTempPath(), "FileFetcherTests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Root);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
+            Environment.SetEnvironmentVariable(SkylineEnvironmentConstants.ConfigurationFolder, Root);
             Cache = Path.Combine(Root, "data", "Skyline", "FileFetcherCache");
         }
 
         public string Root { get; }
         public string Cache { get; }
+        public MessageService Bus { get; } = new MessageService(null);
 
         public string Write(string folder, string name, byte[] bytes, DateTime? stampUtc = null)
         {
@@ -34,8 +48,36 @@ namespace NationalInstruments.Skyline.FileFetcher.Tests
             return path;
         }
 
+        /// <summary>
+        /// Starts the services as the host does, with the TDMReader keys given as JSON members.
+        /// </summary>
+        public List<ManagedServiceBase> Start(string tdmReader, params string[] options)
+        {
+            File.WriteAllText(Path.Combine(Root, "FileFetcher.json"), "{ \"TDMReader\": { " + tdmReader + " } }");
+            var catalog = new AggregateCatalog(new AssemblyCatalog(typeof(FileFetcherService).Assembly),
+                new AssemblyCatalog(typeof(ManagedServiceBase).Assembly));
+            _services.AddRange(Program.Compose(catalog, options, new ManualResetEvent(false)));
+            return _services;
+        }
+
+        public GenericMessage Request(string fileId, string extension, bool downloadIfNecessary, int timeoutMs = 20000)
+        {
+            return Bus.PublishSynchronousMessage(new FileFetcherDownloadOrGetFileRequest
+            {
+                FileId = fileId,
+                Extension = extension,
+                DownloadIfNecessary = downloadIfNecessary
+            }, timeoutMs);
+        }
+
+        public static object Field(object instance, string name)
+        {
+            return instance.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(instance);
+        }
+
         public void Dispose()
         {
+            _services.ForEach(service => service.Dispose());
             Directory.Delete(Root, true);
         }
     }

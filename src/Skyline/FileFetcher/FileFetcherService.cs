@@ -134,7 +134,7 @@ namespace NationalInstruments.Skyline.FileFetcher
                     CreateAuthHandler = traceLoggerProvider => new ApiKeyAuthHandler(traceLoggerProvider)
                 },
                 NoConfigurationRequest = false,
-                ConfigurationSections = new List<string>() { Name }
+                ConfigurationSections = new List<string>() { Name, "TDMReader" }
             };
         }
         
