@@ -54,6 +54,7 @@ namespace NationalInstruments.Skyline.FileFetcher.Tests
         public List<ManagedServiceBase> Start(string tdmReader, params string[] options)
         {
             File.WriteAllText(Path.Combine(Root, "FileFetcher.json"), "{ \"TDMReader\": { " + tdmReader + " } }");
+            File.WriteAllText(Path.Combine(Root, "FileIngestion.json"), "{ \"FileIngestion\": { \"StorageFolder\": \"" + Path.Combine(Root, "store") + "\" } }");
             var catalog = new AggregateCatalog(new AssemblyCatalog(typeof(FileFetcherService).Assembly),
                 new AssemblyCatalog(typeof(ManagedServiceBase).Assembly));
             _services.AddRange(Program.Compose(catalog, options, new ManualResetEvent(false)));
