@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition.Hosting;
+using System.Globalization;
 using System.IO;
 using System.Reflection;
 using System.Threading;
@@ -46,6 +47,22 @@ namespace NationalInstruments.Skyline.FileFetcher.Tests
                 Directory.SetLastWriteTimeUtc(Path.GetDirectoryName(path), stampUtc.Value);
             }
             return path;
+        }
+
+        public string CacheItem(string id, int size, DateTime stampUtc)
+        {
+            return Write(Path.Combine(Cache, id.Substring(0, 2), id), id + ".txt", new byte[size], stampUtc);
+        }
+
+        /// <summary>
+        /// The TDMReader keys for cleanup limits in bytes and a cut-off in hours.
+        /// </summary>
+        public static string Limits(long maxBytes, long stopBytes, double newestHours)
+        {
+            return string.Format(CultureInfo.InvariantCulture,
+                "\"LocalFileCache.MaxCacheSizeGb\": \"{0:R}\", \"LocalFileCache.StopDeletingCacheSizeGb\": \"{1:R}\", " +
+                "\"LocalFileCache.NewestFileToCleanHours\": \"{2:R}\"",
+                maxBytes / LocalFileCacheCleaner.OneGig, stopBytes / LocalFileCacheCleaner.OneGig, newestHours);
         }
 
         /// <summary>
