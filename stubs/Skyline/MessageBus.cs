@@ -232,6 +232,10 @@ namespace NationalInstruments.Skyline.MessageBus
             }
         }
 
+        /// <summary>
+        /// Publishes a routed message; the flag is part of the framework's signature, and the
+        /// in-process bus delivers every message alike.
+        /// </summary>
         public void PublishRoutedMessage(RoutedMessage message, bool mandatory)
         {
             Publish(message);
