@@ -30,6 +30,9 @@ namespace NationalInstruments.Skyline.FileFetcher.Tests
                 Assert.Equal(path, folder.Request(Id, ".txt", true).To<FileFetcherDownloadOrGetFileResponse>().Path);
                 Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(path));
 
+                Directory.CreateDirectory(Path.Combine(folder.Cache, "01", Id, Id + ".dir"));
+                Assert.Equal(FileFetcherErrorCodes.DownloadFailed, folder.Request(Id, ".dir", true).Error?.Code);
+
                 File.Delete(stored);
                 Assert.True(folder.Request(Id, ".txt", false).To<FileFetcherDownloadOrGetFileResponse>().NotFound);
                 var missing = folder.Request(Id, ".txt", true);

@@ -62,6 +62,7 @@ namespace NationalInstruments.Skyline.FileFetcher
 
             if (_startBackgroundCleanup)
             {
+                _localFileCacheCleaner?.Dispose();
                 _localFileCacheCleaner = new LocalFileCacheCleaner(_traceLogger, this.FileAccessTracker, this);
 
                 _localFileCacheCleaner.MaxGigabytes = ConfigurationManagerService.GetValue(
@@ -283,7 +284,10 @@ namespace NationalInstruments.Skyline.FileFetcher
                 FileInfo sourceInfo = new FileInfo(sourceFileWithPath);
                 CopyFileAllowingDeleteOfSource(sourceFileWithPath, tempDestination);
                 // Atomically move the file to the output destination
-                MoveTempFileToDestinationOrVerifyDestination(destinationFile, tempDestination);
+                if (!MoveTempFileToDestinationOrVerifyDestination(destinationFile, tempDestination))
+                {
+                    ThrowFileError(fileId);
+                }
 
                 AddedLocalFile(destinationFile, sourceInfo.Length);
             }
@@ -384,7 +388,7 @@ namespace NationalInstruments.Skyline.FileFetcher
                 {
                     if (!string.IsNullOrEmpty(temporaryDownloadLocation))
                     {
-                        DeleteFileLogFailure(GetTemporaryFileNameDuringDownload(temporaryDownloadLocation));
+                        DeleteFileLogFailure(GetTemporaryFileNameDuringDownload(fileId.FileId));
                     }
 
                     throw;
