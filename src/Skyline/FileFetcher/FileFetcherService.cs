@@ -75,9 +75,7 @@ namespace NationalInstruments.Skyline.FileFetcher
         
         private void HandleCacheFileAccessed(GenericMessage obj)
         {
-            // This handler parses the message with the added-file notice converter, not one for
-            // the accessed broadcast type.
-            var request = obj.ToFileFetcherAddedLocalFileNoticeBroadcast();
+            var request = obj.ToFileFetcherCacheFileAccessedBroadcast();
             _fileFetcher.CacheFileAccessed(request.Path);
         }
 

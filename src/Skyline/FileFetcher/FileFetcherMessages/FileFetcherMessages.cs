@@ -75,5 +75,11 @@ namespace NationalInstruments.Skyline.FileFetcher.FileFetcherMessages
         {
             return message.To<FileFetcherAddedLocalFileNoticeBroadcast>();
         }
+
+        /// <summary>Reads a cache-file-accessed broadcast</summary>
+        public static FileFetcherCacheFileAccessedBroadcast ToFileFetcherCacheFileAccessedBroadcast(this GenericMessage message)
+        {
+            return message.To<FileFetcherCacheFileAccessedBroadcast>();
+        }
     }
 }
