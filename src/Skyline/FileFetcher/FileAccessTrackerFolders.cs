@@ -81,8 +81,6 @@ namespace NationalInstruments.Skyline.FileFetcher
 
             foreach (var grandparentFolder in grandparentFolders)
             {
-                var grandparentName = Path.GetFileName(grandparentFolder.FullName);
-
                 DirectoryInfo[] folders;
                 lock (this)
                 {

@@ -399,8 +399,7 @@ namespace NationalInstruments.Skyline.FileFetcher
                 }
             }
 
-            string destinationFile = null;
-            destinationFile = MoveTempFile(fileId, desiredExtension);
+            var destinationFile = MoveTempFile(fileId, desiredExtension);
             AddedLocalFile(destinationFile);
             fileStatus.Success = true;
             return destinationFile;
@@ -446,8 +445,7 @@ namespace NationalInstruments.Skyline.FileFetcher
 
         private string MoveTempFile(FileFetcherFileId fileId, string desiredExtension)
         {
-            string destinationFile;
-            destinationFile = GetDownloadedLocalFileWithDesiredExtension(fileId.FileId, desiredExtension);
+            var destinationFile = GetDownloadedLocalFileWithDesiredExtension(fileId.FileId, desiredExtension);
             var sourceFile = GetTemporaryFileNameDuringDownload(fileId.FileId);
             // Atomically move the download file to the output destination
             if (!MoveTempFileToDestinationOrVerifyDestination(destinationFile, sourceFile))
@@ -538,8 +536,7 @@ namespace NationalInstruments.Skyline.FileFetcher
             FileReceiveRequest request = new FileReceiveRequest(fileId.FileId, 1024 * 1024);
             request.Header.ApiKey = fileId.ApiKey;
             var response = this.PublishSynchronousMessage(request);
-            var tmpFileId = response.ToFileReceiveResponse().ReceiveId;
-            return tmpFileId;
+            return response.ToFileReceiveResponse().ReceiveId;
         }
 
         public bool IsFileAccessAllowed(FileFetcherFileId fileId)
@@ -701,15 +698,8 @@ namespace NationalInstruments.Skyline.FileFetcher
 
         public void AddFile(string file, long size)
         {
-            bool exceeded = false;
             _fileTracker.AddFile(file, size);
-            _fileTracker.TotalSize();
             if (_fileTracker.TotalSize() > this.MaxGigabytes * OneGig)
-            {
-                exceeded = true;
-            }
-
-            if (exceeded)
             {
                 Cleanup();
             }
