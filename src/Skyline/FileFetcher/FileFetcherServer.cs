@@ -262,9 +262,6 @@ namespace NationalInstruments.Skyline.FileFetcher
                     if (requestIfFirst != null)
                     {
                         requestIfFirst.Item?.Trigger();
-                    }
-                    if (requestIfFirst != null)
-                    {
                         requestIfFirst.Release();
                     }
                 }
@@ -413,9 +410,8 @@ namespace NationalInstruments.Skyline.FileFetcher
 
                 if (requestStatus.TimedOut)
                 {
-                    requestStatus.TimedOut = true;
                     _traceLogger.Log(_tracePoint, "Didn't get file. Timed out getting: " + fileId);
-                    throw new NationalInstruments.Skyline.MessageBus.SkylineException(new Error(FileFetcherErrorCodes.DownloadTimedOut, fileId));
+                    throw new SkylineException(new Error(FileFetcherErrorCodes.DownloadTimedOut, fileId));
                 }
                 else if (!requestStatus.Success)
                 {
@@ -450,7 +446,7 @@ namespace NationalInstruments.Skyline.FileFetcher
             // Atomically move the download file to the output destination
             if (!MoveTempFileToDestinationOrVerifyDestination(destinationFile, sourceFile))
             {
-                throw new NationalInstruments.Skyline.MessageBus.SkylineException(new Error(FileFetcherErrorCodes.DownloadFailed, fileId.FileId));
+                throw new SkylineException(new Error(FileFetcherErrorCodes.DownloadFailed, fileId.FileId));
             }
 
             return destinationFile;

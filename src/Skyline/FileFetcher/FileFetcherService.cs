@@ -52,7 +52,8 @@ namespace NationalInstruments.Skyline.FileFetcher
             try
             {
                 _fileFetcher = new FileFetcherServer(MessageService, TraceLogger, DefaultTimeout, true, null, null,
-                    new FileSystemBackingFolder()); autoDisposeFileFetcher = _fileFetcher;
+                    new FileSystemBackingFolder());
+                autoDisposeFileFetcher = _fileFetcher;
 
                 RegisterWorkSubscriberCallback(typeof(FileFetcherDownloadOrGetFileRequest), HandleDownloadFile);
                 RegisterWorkSubscriberCallback(typeof(FileFetcherAddedLocalFileNoticeBroadcast), HandleAddedLocalFile);
