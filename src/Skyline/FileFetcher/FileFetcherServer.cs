@@ -212,10 +212,10 @@ namespace NationalInstruments.Skyline.FileFetcher
                     ThrowIfError(status);
 
                     // It is now completed--we are done
-                    var alreadyContacted = this.GetAlreadyDownloadedFile(fileId, desiredExtension);
-                    if (!string.IsNullOrEmpty(alreadyContacted))
+                    var alreadyDownloaded = this.GetAlreadyDownloadedFile(fileId, desiredExtension);
+                    if (!string.IsNullOrEmpty(alreadyDownloaded))
                     {
-                        return alreadyContacted;
+                        return alreadyDownloaded;
                     }
                     else
                     {
@@ -537,9 +537,9 @@ namespace NationalInstruments.Skyline.FileFetcher
 
         public bool IsFileAccessAllowed(FileFetcherFileId fileId)
         {
-            // this is a way to determine if the user owns the file, by lookin it up on File Ingestion 
+            // this is a way to determine if the user owns the file, by looking it up on File Ingestion 
             // The general version of this is a general atomic file reference that can be used
-            // bf discern if a user has the right to access it
+            // to discern if a user has the right to access it
             if (fileId.FileId.Length != FileIngestionIdLength)
             {
                 // It is likely that this isn't an FI file, so instead of crashing, treat it as accessible - maybe mocked file id or legacy or something
